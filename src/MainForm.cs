@@ -492,7 +492,7 @@ namespace YunXLite
             if (input.Length == 0) { SetStatus("请先粘贴分享链接"); return; }
 
             ParsedLink parsed = ShareLink.Parse(input, pwdBox.Text);
-            if (parsed.Platform == DiskPlatform.None)
+            if (parsed.Platform == PlatformType.Unknown)
             {
                 MessageBox.Show(this, "无法识别分享链接（支持百度网盘 / 夸克网盘 / 123 云盘）", "提示",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -712,7 +712,7 @@ namespace YunXLite
         {
             string err = null;
             UpdateInfo info = null;
-            try { info = Updater.Check("https://updates.example/gx/YunX-Lite", out err); }
+            try { info = Updater.Check(cfg.UpdateUrl, out err); }
             catch (Exception ex) { err = ex.Message; }
 
             // A null result means either no newer version or an error, which err tells apart. An
