@@ -11,7 +11,8 @@ BaiduApi, QuarkApi and Pan123Api call, from real folders on disk:
 
 Accounts are a plain sign-in stand-in: any non-empty BDUSS / __puus cookie or 123 token is accepted, and
 the account name is taken from it. Baidu and Quark keep each account's saved copies in memory, so that
-transfer/save, download links and delete do real work. Files are served with Range support.
+transfer/save, download links and delete do real work; each change prints "copies SERVICE N", the number
+of copies that account now holds. Files are served with Range support.
 Run: python3 stubs/netdisk.py --port 8765 --shares DIR
 """
 import argparse, hashlib, json, os, re, threading, time, uuid
@@ -67,6 +68,11 @@ def cookie(handler, name):
     except Exception:
         return ''
     return c[name].value if name in c else ''
+
+
+def report(service, saved):
+    # one line a change, so that a caller can see what an account still holds
+    print('copies %s %d' % (service, len(saved)), flush=True)
 
 
 def new_link(path, account):
@@ -199,6 +205,7 @@ class Handler(BaseHTTPRequestHandler):
                     name, n = '%s(%d)%s' % (stem, n, ext), n + 1
                 saved[form['path'] + '/' + name] = full
                 moved.append({'from': '/' + rel, 'to': form['path'] + '/' + name, 'from_fs_id': fs_id})
+            report('baidu', saved)
             return self.reply({'errno': 0, 'extra': {'list': moved}})
         if path == '/api/filemetas':
             info = [{'path': p, 'dlink': 'https://d.pcs.baidu.com/file/' + new_link(saved[p], bduss)}
@@ -207,6 +214,7 @@ class Handler(BaseHTTPRequestHandler):
         if path == '/api/filemanager' and q.get('opera') == 'delete':
             for p in json.loads(form['filelist']):
                 del saved[p]
+            report('baidu', saved)
             return self.reply({'errno': 0, 'info': []})
         raise KeyError(path)
 
@@ -250,6 +258,7 @@ class Handler(BaseHTTPRequestHandler):
                 new = uuid.uuid4().hex
                 saved[new] = os.path.join(shares()[key][0], rel)
                 fids.append(new)
+            report('quark', saved)
             task = uuid.uuid4().hex
             TASKS[task] = fids
             return self.reply({'status': 200, 'code': 0, 'data': {'task_id': task}})
@@ -261,6 +270,7 @@ class Handler(BaseHTTPRequestHandler):
         if path == '/file/delete':
             for f in form['filelist']:
                 del saved[f]
+            report('quark', saved)
             return self.reply({'status': 200, 'code': 0, 'data': {'task_id': uuid.uuid4().hex}})
         raise KeyError(path)
 
