@@ -36,13 +36,15 @@ namespace YunXLite.Tests
             return "https://www.123pan.com/s/s1";
         }
 
-        /// <summary>Logged in to all three services; later lines override earlier ones.</summary>
-        public static void Config(bool slowly, params string[] lines)
+        /// <summary>Logged in to all three services; later lines override earlier ones. Returns the save folder.</summary>
+        public static string Config(bool slowly, params string[] lines)
         {
+            string save = NewDir();
             List<string> all = new List<string> { "ApiHost=" + Host(slowly), "BaiduCookie=BDUSS=tester; STOKEN=x",
-                "QuarkCookie=__puus=tester", "Pan123Token=tester", "SaveDir=" + NewDir(), "UpdateUrl=http://127.0.0.1:1/" };
+                "QuarkCookie=__puus=tester", "Pan123Token=tester", "SaveDir=" + save, "UpdateUrl=http://127.0.0.1:1/" };
             all.AddRange(lines);
             File.WriteAllLines(AppConfig.FilePath, all);
+            return save;
         }
 
         public static int Cli(out string output, params string[] args)
