@@ -152,6 +152,9 @@ namespace YunXLite.Tests
             byte[] mid = new byte[600 * 1024];
             r.NextBytes(mid);
             File.WriteAllBytes(Path.Combine(share, "docs", "sub", "mid.dat"), mid);
+            // A share without a code whose root spans several pages of every service's listing.
+            Directory.CreateDirectory(Path.Combine(root, "many"));
+            for (int i = 0; i < 130; i++) File.WriteAllText(Path.Combine(root, "many", "f" + i + ".txt"), i.ToString());
             return root;
         }
     }

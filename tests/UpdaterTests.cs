@@ -10,7 +10,7 @@ namespace YunXLite.Tests
     public class UpdaterTests
     {
         /// <summary>Serves dir with Python's own http.server, as the README does.</summary>
-        static string Serve(string dir)
+        internal static string Serve(string dir)
         {
             int port = Stand.FreePort();
             Stand.StartPython("-m http.server " + port + " --bind 127.0.0.1", dir);
