@@ -111,7 +111,10 @@ namespace YunXLite.Tests
             p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (StubOutput) StubOutput.Add(e.Data); };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { p.Kill(); } catch { } };
+            // xunit runs the tests in their own AppDomain, which unloads before the process exits.
+            EventHandler stop = delegate { try { p.Kill(); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += stop;
+            AppDomain.CurrentDomain.ProcessExit += stop;
             return p;
         }
 
