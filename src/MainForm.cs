@@ -140,7 +140,7 @@ namespace YunXLite
             topPanel.Controls.Add(updateLink);
 
             ToolTip updateTip = new ToolTip();
-            updateTip.SetToolTip(updateLink, "自动检查并安装新版本（https://updates.example/gx/YunX-Lite）");
+            updateTip.SetToolTip(updateLink, "自动检查并安装新版本（" + cfg.UpdateUrl + "）");
             updateTip.SetToolTip(platformLabel, "晨光网盘提速工具 v1.4.7");
 
             // 底部区：控件 + 广告区
@@ -750,7 +750,7 @@ namespace YunXLite
                     if (!string.IsNullOrEmpty(error))
                     {
                         SetStatus("检查更新失败：" + error);
-                        MessageBox.Show(this, "检查更新失败：" + error + "\r\n更新目录：https://updates.example/gx/YunX-Lite",
+                        MessageBox.Show(this, "检查更新失败：" + error + "\r\n更新目录：" + cfg.UpdateUrl,
                             "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
@@ -832,7 +832,7 @@ namespace YunXLite
                         progressBar.Value = 0;
                         speedLabel.Text = "";
                         SetStatus("自动更新失败：" + ex.Message);
-                        MessageBox.Show(this, "自动更新失败：" + ex.Message + "\r\n可稍后重试，或从更新目录手动下载：https://updates.example/gx/YunX-Lite",
+                        MessageBox.Show(this, "自动更新失败：" + ex.Message + "\r\n可稍后重试，或从更新目录手动下载：" + cfg.UpdateUrl,
                             "自动更新失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 });
@@ -855,7 +855,7 @@ namespace YunXLite
                     SetStatus("自动更新失败：" + message);
                     if (manual)
                     {
-                        MessageBox.Show(this, "自动更新失败：" + message + "\r\n更新目录：https://updates.example/gx/YunX-Lite",
+                        MessageBox.Show(this, "自动更新失败：" + message + "\r\n更新目录：" + cfg.UpdateUrl,
                             "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 });

@@ -135,7 +135,7 @@ namespace YunXLite.Tests
         }
 
         [Fact]
-        public void Cancel_stops_the_transfer_and_a_second_run_resumes()
+        public void Cancel_stops_the_transfer_and_a_second_run_completes()
         {
             string save = Stand.Config(true, "DownloadThreads=4");
             using (Window w = new Window())
@@ -153,6 +153,20 @@ namespace YunXLite.Tests
                 w.WaitStatus("下载完成：1 个文件");
                 Stand.AssertHolds(save, "", "big.bin");
                 Assert.False(File.Exists(part));
+            }
+        }
+
+        [Fact]
+        public void A_failed_update_check_names_the_configured_site()
+        {
+            string site = "http://127.0.0.1:" + Stand.FreePort() + "/";
+            Stand.Config(false, "UpdateUrl=" + site);
+            using (Window w = new Window())
+            {
+                w.Click("updateLink");
+                Form box = Window.Dialog("检查更新");
+                Assert.Equal("检查更新失败：无法连接更新服务器\r\n更新目录：" + site, Window.Field<string>(box, "msgbox_text"));
+                Window.Close(box);
             }
         }
 
