@@ -109,6 +109,7 @@ namespace YunXLite
                     if (ct.IndexOf("text/html", StringComparison.Ordinal) >= 0 ||
                         ct.IndexOf("application/json", StringComparison.Ordinal) >= 0)
                         throw new ShareException("服务器返回了网页/JSON 而不是文件（链接可能已失效或需要登录）");
+                    if (status != 200 && status != 206) throw new ShareException("下载失败：HTTP " + status);
 
                     // A 200 to a ranged request carries the whole file; with offset 0 the mode
                     // below becomes Create, which truncates the .part instead of appending.
@@ -173,6 +174,10 @@ namespace YunXLite
                     if (job.Cancelled) throw new OperationCanceledException("已取消");
                     if (attempt < 2) continue; // 保留 part 与偏移，续传重试
                     throw new ShareException("下载中断：" + ex.Message, ex);
+                }
+                finally
+                {
+                    if (resp != null) { try { resp.Close(); } catch { } }
                 }
             }
         }

@@ -239,7 +239,8 @@ namespace YunXLite
                     }
 
                     int status = (int)resp.StatusCode;
-                    if (status != 206) throw new NoRangeException(); // 未返回 Range 内容
+                    if (status == 200) throw new NoRangeException(); // 未返回 Range 内容
+                    if (status != 206) throw new IOException("HTTP " + status);
                     long gotStart = RangeStart(resp);
                     // The body must begin at exactly the requested byte, or it would land at the
                     // wrong file offset.

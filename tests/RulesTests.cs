@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace YunXLite.Tests
@@ -109,6 +112,67 @@ namespace YunXLite.Tests
             File.WriteAllText(Path.Combine(req.SaveDir, "big.bin.part.meta"), "YUNXSEG1\nurl aHR0cDovL290aGVy\ntotal 10\ncount 1\n0 0 9 10\n");
             Assert.Equal(File.ReadAllBytes(Path.Combine(site, "big.bin")), File.ReadAllBytes(Downloader.Download(req, null, new DownloadJob())));
             Assert.False(File.Exists(Path.Combine(req.SaveDir, "big.bin.part.meta")));
+        }
+
+        /// <summary>Serves data with ranges on this machine; status(Range header), when not 0, is sent instead with a text body.</summary>
+        static string ServeBytes(byte[] data, Func<string, int> status)
+        {
+            string url = "http://127.0.0.1:" + Stand.FreePort() + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(delegate()
+            {
+                while (true)
+                {
+                    HttpListenerContext c = listener.GetContext();
+                    try
+                    {
+                        string range = c.Request.Headers["Range"] ?? "";
+                        int error = status(range);
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes("服务暂不可用");
+                        c.Response.ContentType = "text/plain";
+                        if (error != 0) c.Response.StatusCode = error;
+                        else
+                        {
+                            Match m = Regex.Match(range, @"bytes=(\d+)-(\d*)");
+                            int start = m.Success ? int.Parse(m.Groups[1].Value) : 0;
+                            int end = m.Success && m.Groups[2].Length > 0 ? Math.Min(int.Parse(m.Groups[2].Value), data.Length - 1) : data.Length - 1;
+                            c.Response.StatusCode = m.Success ? 206 : 200;
+                            c.Response.ContentType = "application/octet-stream";
+                            if (m.Success) c.Response.AddHeader("Content-Range", "bytes " + start + "-" + end + "/" + data.Length);
+                            body = data.Skip(start).Take(end - start + 1).ToArray();
+                        }
+                        c.Response.ContentLength64 = body.Length;
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            return url;
+        }
+
+        [Fact]
+        public void An_error_status_fails_the_download_and_a_segment_error_keeps_the_progress()
+        {
+            Http.ApiHost = "";  // other tests leave it pointing at the stand-in
+            byte[] want = File.ReadAllBytes(Path.Combine(Stand.Share, "big.bin"));
+            DownloadRequest req = new DownloadRequest();
+            req.Url = ServeBytes(want, delegate { return 404; }) + "big.bin";
+            req.SaveDir = Stand.NewDir();
+            req.FileName = "big.bin";
+            Assert.Throws<ShareException>(delegate { Downloader.Download(req, null, new DownloadJob()); });
+            Assert.False(File.Exists(Path.Combine(req.SaveDir, "big.bin")));
+
+            // Past the first segment the server is busy for a while: the run fails and keeps .part and .meta.
+            bool busy = true;
+            req.Url = ServeBytes(want, delegate(string range) { return busy && !range.StartsWith("bytes=0-") ? 503 : 0; }) + "big.bin";
+            req.Connections = 4;
+            Assert.Contains("HTTP 503", Assert.Throws<ShareException>(delegate { Downloader.Download(req, null, new DownloadJob()); }).Message);
+            Assert.True(File.Exists(Path.Combine(req.SaveDir, "big.bin.part.meta")));
+            busy = false;
+            Assert.Equal(want, File.ReadAllBytes(Downloader.Download(req, null, new DownloadJob())));
         }
 
         [Fact]
