@@ -11,6 +11,8 @@ namespace YunXLite
     {
         private readonly AppConfig cfg;
         private readonly List<NavEntry> nav = new List<NavEntry>();
+        /// <summary>The nav of the folder the list shows; a failed listing puts nav back to it.</summary>
+        private List<NavEntry> listedNav = new List<NavEntry>();
         private IShareApi api;
         private bool busy;
 
@@ -550,6 +552,7 @@ namespace YunXLite
             {
                 listView.EndUpdate();
             }
+            listedNav = new List<NavEntry>(nav);
             UpdateCrumb();
             SetStatus("共 " + files.Count + " 项（可勾选文件或文件夹；勾选文件夹会连同子目录下载并保留原路径）");
         }
@@ -577,6 +580,8 @@ namespace YunXLite
             {
                 if (ex != null)
                 {
+                    nav.Clear();
+                    nav.AddRange(listedNav);
                     SetStatus("读取目录失败：" + ex.Message);
                     ShowError("读取目录失败", ex);
                     return;

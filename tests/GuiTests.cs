@@ -81,6 +81,18 @@ namespace YunXLite.Tests
                 w.WaitNames("docs\\", "big.bin");
                 w.Click("backBtn");
                 w.WaitStatus("已在分享根目录");
+
+                // A folder gone by the time it is opened leaves the shown folder the current one.
+                Directory.CreateDirectory(Path.Combine(Stand.Shares, "gone", "docs", "sub"));
+                File.WriteAllText(Path.Combine(Stand.Shares, "gone", "docs", "a.txt"), "a");
+                w.Parse(Stand.Link("1").Replace("s1", "gone"), "");
+                w.DoubleClick("docs\\");
+                w.WaitNames("sub\\", "a.txt");
+                Directory.Delete(Path.Combine(Stand.Shares, "gone", "docs", "sub"));
+                w.DoubleClick("sub\\");
+                Window.Close(Window.Dialog("读取目录失败"));
+                w.Click("refreshBtn");
+                w.WaitNames("a.txt");
             }
         }
 
