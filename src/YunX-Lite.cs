@@ -243,9 +243,7 @@ namespace YunXLite
                     if (s == null) return null;
                     using (var reader = new StreamReader(s, Encoding.UTF8, true))
                     {
-                        var buf = new char[128 * 1024];
-                        int n = reader.Read(buf, 0, buf.Length);
-                        return n <= 0 ? "" : new string(buf, 0, n);
+                        return reader.ReadToEnd();
                     }
                 }
             }

@@ -78,6 +78,11 @@ namespace YunXLite.Tests
             UpdateInfo info = Updater.Check(Site(null, Build148()), out err);
             Assert.Equal("1.4.8", info.Version);
             Assert.EndsWith("/YunX-Lite-1.4.8-win64.zip", info.FileUrl);
+            // A listing page past 128 KB, a folder of many older builds, is read whole.
+            string dir = Stand.NewDir();
+            for (int i = 0; i < 2000; i++) File.WriteAllText(Path.Combine(dir, "YunX-Lite-1.0." + i + "-win64.zip"), "");
+            Package(dir, "YunX-Lite-1.4.8-win64.zip", Build148());
+            Assert.Equal("1.4.8", Updater.Check(Serve(dir), out err).Version);
         }
 
         [Fact]
