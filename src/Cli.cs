@@ -174,7 +174,7 @@ namespace YunXLite
                     DownloadSource src = api.GetDownload(f);
 
                     // 简易进度：每秒打印一次，避免刷屏
-                    long lastLog = 0;
+                    int lastLog = Environment.TickCount - 1000;
                     DownloadRequest dreq = new DownloadRequest();
                     dreq.Url = src.Url;
                     dreq.Headers = src.Headers;
@@ -185,7 +185,7 @@ namespace YunXLite
                     dreq.Connections = threads;
                     string path = Downloader.Download(dreq, delegate(long recv, long total, double speed)
                     {
-                        long now = Environment.TickCount;
+                        int now = Environment.TickCount;
                         if (now - lastLog < 1000) { return; }
                         lastLog = now;
                         Log("  " + f.Name + "  " + Percent(recv, total) + "  " + Fmt.Size(recv) + (total > 0L ? (" / " + Fmt.Size(total)) : "") + (speed > 0.0 ? ("  " + speed.ToString("0.0") + " MB/s") : ""));

@@ -32,6 +32,8 @@ namespace YunXLite
         private volatile bool updateApplying;
         private readonly object jobLock = new object();
         private DownloadJob activeJob;
+        /// <summary>The save folder of the running batch, named in its completion message.</summary>
+        private string downloadDir;
 
         /// <summary>
         /// The order must match the items added to threadsBox, because ThreadsIndex maps a stored
@@ -954,6 +956,7 @@ namespace YunXLite
             // target even if the user parses another link or edits the directory while it runs.
             IShareApi apiSnap = api;
             string saveDirSnap = cfg.SaveDir;
+            downloadDir = saveDirSnap;
             try
             {
                 if (baseRel.Length > 0) UiStatus("正在扫描分享目录…");
@@ -1140,7 +1143,7 @@ namespace YunXLite
                         MessageBox.Show(this, lastErr, "下载失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
-                    SetStatus("下载完成：" + ok + " 个文件，保存到 " + cfg.SaveDir);
+                    SetStatus("下载完成：" + ok + " 个文件，保存到 " + downloadDir);
                 });
             }
             catch { }
