@@ -94,7 +94,7 @@ namespace YunXLite
 
         private static int CheckConfig(AppConfig cfg)
         {
-            Log("游客之家网盘提速工具 v" + AppInfo.Version + " 检查");
+            Log(AppInfo.Name + " v" + AppInfo.Version + " 检查");
             Log("程序目录：" + AppDomain.CurrentDomain.BaseDirectory);
             Log("保存目录：" + cfg.SaveDir);
             Log("");

@@ -44,7 +44,7 @@ namespace YunXLite
         public MainForm()
         {
             cfg = AppConfig.Load();
-            Text = "晨光网盘提速工具 v1.4.7";
+            Text = "晨光网盘提速工具 v" + AppInfo.Version;
             // The form font is set before any child is created, so children inherit it and the
             // bold labels and buttons derive from it.
             Font = new Font("Microsoft YaHei UI", 9F);
@@ -145,7 +145,7 @@ namespace YunXLite
 
             ToolTip updateTip = new ToolTip();
             updateTip.SetToolTip(updateLink, "自动检查并安装新版本（" + cfg.UpdateUrl + "）");
-            updateTip.SetToolTip(platformLabel, "晨光网盘提速工具 v1.4.7");
+            updateTip.SetToolTip(platformLabel, "晨光网盘提速工具 v" + AppInfo.Version);
 
             // 底部区：控件 + 广告区
             Panel bottomHost = new Panel();
@@ -761,8 +761,8 @@ namespace YunXLite
                             "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
-                    SetStatus("当前已是最新版本 v1.4.7");
-                    MessageBox.Show(this, "当前已是最新版本 v1.4.7。", "检查更新",
+                    SetStatus("当前已是最新版本 v" + AppInfo.Version);
+                    MessageBox.Show(this, "当前已是最新版本 v" + AppInfo.Version + "。", "检查更新",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 });
             }

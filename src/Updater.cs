@@ -62,7 +62,7 @@ namespace YunXLite
                 var info = ParseManifest(text, @base);
                 if (info == null) { manifestError = "更新清单格式不正确"; continue; }
                 error = null;
-                return CompareVersions(info.Version, "1.4.7") > 0 ? info : null;
+                return CompareVersions(info.Version, AppInfo.Version) > 0 ? info : null;
             }
 
             // 没有清单文件：抓取目录页面解析文件名
@@ -118,7 +118,7 @@ namespace YunXLite
             {
                 string ver = FileVersionInfo.GetVersionInfo(exePath).FileVersion;
                 // 防止回滚到低版本
-                if (CompareParts(ParseParts(ver), ParseParts("1.4.7")) <= 0 &&
+                if (CompareParts(ParseParts(ver), ParseParts(AppInfo.Version)) <= 0 &&
                     CompareParts(ParseParts(ver), new int[4]) > 0)
                     throw new ShareException("更新包版本不高于当前版本（" + ver + "）");
             }
@@ -331,7 +331,7 @@ namespace YunXLite
                     bestParts = parts;
                 }
             }
-            return best != null && CompareVersions(best.Version, "1.4.7") > 0 ? best : null;
+            return best != null && CompareVersions(best.Version, AppInfo.Version) > 0 ? best : null;
         }
 
         /// <summary>把清单里写的文件名/相对路径变成可下载地址。</summary>
