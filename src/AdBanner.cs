@@ -70,9 +70,8 @@ namespace YunXLite
             {
                 // RemoveEmptyEntries skips empty gaps such as ";;;;".
                 string[] parts = spec.Split(new string[] { ";;" }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string part0 in parts)
+                foreach (string part in parts)
                 {
-                    string part = part0;
                     string text = part;
                     string url = "";
                     // Only the first '|' splits; any later one stays in the URL.

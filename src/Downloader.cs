@@ -192,12 +192,12 @@ namespace YunXLite
             if (String.IsNullOrEmpty(name)) return "";
             StringBuilder sb = new StringBuilder(name.Length);
             char[] bad = Path.GetInvalidFileNameChars();
-            foreach (char c0 in name)
+            foreach (char c in name)
             {
-                bool b = false;
-                foreach (char c2 in bad)
-                    if (c0 == c2) { b = true; break; }
-                sb.Append(b ? '_' : c0);
+                bool invalid = false;
+                foreach (char badChar in bad)
+                    if (c == badChar) { invalid = true; break; }
+                sb.Append(invalid ? '_' : c);
             }
             string r = sb.ToString().Trim().TrimEnd('.');
             if (r.Length == 0) return "";

@@ -63,12 +63,12 @@ namespace YunXLite
             topPanel.BackColor = Color.FromArgb(250, 250, 250);
             topPanel.Size = new Size(w, 64);
 
-            Label l1 = new Label();
-            l1.Text = "分享链接：";
-            l1.Location = new Point(12, 11);
-            l1.Size = new Size(76, 20);
-            l1.AutoSize = false;
-            topPanel.Controls.Add(l1);
+            Label linkLbl = new Label();
+            linkLbl.Text = "分享链接：";
+            linkLbl.Location = new Point(12, 11);
+            linkLbl.Size = new Size(76, 20);
+            linkLbl.AutoSize = false;
+            topPanel.Controls.Add(linkLbl);
 
             // The top row is laid out right to left from a 12px margin with 6px gaps. At w = 800:
             // account 708, parse 638, password box 576, its label 522, and the link box is 522 -
@@ -86,11 +86,11 @@ namespace YunXLite
             linkBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             topPanel.Controls.Add(linkBox);
 
-            Label l2 = new Label();
-            l2.Text = "提取码";
-            l2.Location = new Point(pwdLblLeft, 11);
-            l2.Size = new Size(pwdLblW, 20);
-            topPanel.Controls.Add(l2);
+            Label pwdLbl = new Label();
+            pwdLbl.Text = "提取码";
+            pwdLbl.Location = new Point(pwdLblLeft, 11);
+            pwdLbl.Size = new Size(pwdLblW, 20);
+            topPanel.Controls.Add(pwdLbl);
 
             pwdBox = new TextBox();
             pwdBox.BorderStyle = BorderStyle.FixedSingle;
@@ -160,12 +160,12 @@ namespace YunXLite
             bottomPanel.BackColor = Color.FromArgb(250, 250, 250);
             bottomHost.Controls.Add(bottomPanel);
 
-            Label l3 = new Label();
-            l3.Text = "保存目录：";
-            l3.Location = new Point(12, 7);
-            l3.Size = new Size(76, 20);
-            l3.AutoSize = false;
-            bottomPanel.Controls.Add(l3);
+            Label dirLbl = new Label();
+            dirLbl.Text = "保存目录：";
+            dirLbl.Location = new Point(12, 7);
+            dirLbl.Size = new Size(76, 20);
+            dirLbl.AutoSize = false;
+            bottomPanel.Controls.Add(dirLbl);
 
             // At w = 800 the right slot starts at 708 and the left one at 632, so dirBox is 632 -
             // 94 - 8 = 530 wide.
@@ -318,12 +318,12 @@ namespace YunXLite
             listView.BorderStyle = BorderStyle.FixedSingle;
 
             int nameW = w - 24 - 100 - 70 - 4;
-            ColumnHeader ch1 = new ColumnHeader(); ch1.Text = "名称"; ch1.Width = nameW;
-            ColumnHeader ch2 = new ColumnHeader(); ch2.Text = "大小"; ch2.TextAlign = HorizontalAlignment.Right; ch2.Width = 100;
-            ColumnHeader ch3 = new ColumnHeader(); ch3.Text = "类型"; ch3.Width = 70;
-            listView.Columns.Add(ch1);
-            listView.Columns.Add(ch2);
-            listView.Columns.Add(ch3);
+            ColumnHeader nameCol = new ColumnHeader(); nameCol.Text = "名称"; nameCol.Width = nameW;
+            ColumnHeader sizeCol = new ColumnHeader(); sizeCol.Text = "大小"; sizeCol.TextAlign = HorizontalAlignment.Right; sizeCol.Width = 100;
+            ColumnHeader typeCol = new ColumnHeader(); typeCol.Text = "类型"; typeCol.Width = 70;
+            listView.Columns.Add(nameCol);
+            listView.Columns.Add(sizeCol);
+            listView.Columns.Add(typeCol);
             centerPanel.Controls.Add(listView);
 
             // The list is moved to the front of centerPanel so it docks after navBar and fills
@@ -502,9 +502,9 @@ namespace YunXLite
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            platformLabel.Text = "平台：" + YunXLite.Services.PlatformName(parsed.Platform);
-            IShareApi newApi = YunXLite.Services.CreateApi(parsed, cfg);
-            string root = YunXLite.Services.RootFid(parsed.Platform);
+            platformLabel.Text = "平台：" + Services.PlatformName(parsed.Platform);
+            IShareApi newApi = Services.CreateApi(parsed, cfg);
+            string root = Services.RootFid(parsed.Platform);
 
             List<FileItem> files = null;
             RunAsync("正在解析分享链接… " + newApi.PlatformName, delegate
@@ -637,7 +637,7 @@ namespace YunXLite
             {
                 Exception err = null;
                 try { work(); }
-                catch (Exception ex2) { err = ex2; }
+                catch (Exception ex) { err = ex; }
                 try
                 {
                     // The completion callback is marshalled to the UI thread, and busy is only

@@ -26,7 +26,7 @@ namespace YunXLite
             string metaPath = tmpPath + ".meta";
             long total = 0;
             int count = 0;
-            long[] starts = null, ends = null, dones = null;
+            long[] starts = null, ends = null, done = null;
             bool resume = false;
 
             // 优先尝试从元数据恢复
@@ -34,7 +34,7 @@ namespace YunXLite
             {
                 // Accepted only for the same URL and a gap-free plan covering the whole file;
                 // otherwise the meta is deleted and a fresh plan is probed.
-                if (TryReadMeta(metaPath, req.Url, out total, out count, out starts, out ends, out dones))
+                if (TryReadMeta(metaPath, req.Url, out total, out count, out starts, out ends, out done))
                     resume = true;
                 else
                     SafeDelete(metaPath);
@@ -69,7 +69,7 @@ namespace YunXLite
                 // Ceiling-sized pieces can cover the file in fewer ranges; e.g. total 9, count 4
                 // gives a piece of 3 and 3 segments.
                 count = starts.Length; // 可能因舍入少于预期
-                dones = new long[count];
+                done = new long[count];
             }
 
             // 预分配文件（幂等：大小已对则不变）
@@ -87,7 +87,6 @@ namespace YunXLite
             using (pre)
                 pre.SetLength(total);
 
-            long[] done = dones;
             // A one-slot array so worker closures can set it with Interlocked and every thread
             // sees the first failure.
             Exception[] firstError = new Exception[1];
