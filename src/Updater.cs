@@ -45,21 +45,21 @@ namespace YunXLite
         public static UpdateInfo Check(string baseUrl, out string error)
         {
             error = null;
-            Uri @base;
-            try { @base = NormalizeBase(baseUrl); }
+            Uri baseUri;
+            try { baseUri = NormalizeBase(baseUrl); }
             catch { error = "更新地址无效"; return null; }
 
             string manifestError = null;
             foreach (string name in ManifestNames)
             {
                 int status;
-                string text = TryGetText(new Uri(@base, name).ToString(), out status);
+                string text = TryGetText(new Uri(baseUri, name).ToString(), out status);
                 if (text == null)
                 {
                     if (status == -1) { error = "无法连接更新服务器"; return null; }
                     continue;
                 }
-                var info = ParseManifest(text, @base);
+                var info = ParseManifest(text, baseUri);
                 if (info == null) { manifestError = "更新清单格式不正确"; continue; }
                 error = null;
                 return CompareVersions(info.Version, AppInfo.Version) > 0 ? info : null;
@@ -67,10 +67,10 @@ namespace YunXLite
 
             // 没有清单文件：抓取目录页面解析文件名
             int dirStatus;
-            string html = TryGetText(@base.ToString(), out dirStatus);
+            string html = TryGetText(baseUri.ToString(), out dirStatus);
             if (html != null)
             {
-                var info = ParseListing(html, @base);
+                var info = ParseListing(html, baseUri);
                 error = null;
                 return info;  // null = 已是最新版本
             }
@@ -90,11 +90,11 @@ namespace YunXLite
         public static string DownloadAndStage(UpdateInfo info, Action<int, long, long> progress)
         {
             if (info == null) throw new ShareException("没有更新信息");
-            Uri @base;
-            try { @base = NormalizeBase(string.IsNullOrEmpty(info.BaseUrl) ? "https://www.updates.example/gx/YunX-Lite" : info.BaseUrl); }
+            Uri baseUri;
+            try { baseUri = NormalizeBase(string.IsNullOrEmpty(info.BaseUrl) ? "https://www.updates.example/gx/YunX-Lite" : info.BaseUrl); }
             catch { throw new ShareException("更新地址无效"); }
             Uri fileUri;
-            if (!Uri.TryCreate(info.FileUrl, UriKind.Absolute, out fileUri) || !IsAllowedHost(@base, fileUri))
+            if (!Uri.TryCreate(info.FileUrl, UriKind.Absolute, out fileUri) || !IsAllowedHost(baseUri, fileUri))
                 throw new ShareException("更新包地址无效或不是本站地址");
             string ext = Path.GetExtension(fileUri.AbsolutePath).ToLowerInvariant();
             if (ext != ".zip" && ext != ".exe") throw new ShareException("不支持的更新包格式（只支持 zip / exe）");
@@ -103,7 +103,7 @@ namespace YunXLite
             try { if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true); } catch { }
             Directory.CreateDirectory(tempRoot);
             string downloaded = Path.Combine(tempRoot, ext == ".exe" ? "package.exe" : "package.zip");
-            DownloadFile(fileUri, @base, downloaded, progress);
+            DownloadFile(fileUri, baseUri, downloaded, progress);
 
             if (!string.IsNullOrEmpty(info.Sha256))
             {
