@@ -192,7 +192,9 @@ namespace YunXLite.Tests
             {
                 w.SetText("dirBox", typed);
                 Window.Raise(w.Get<Control>("dirBox"), "OnLeave", EventArgs.Empty);
-                Stand.WaitFor(delegate { return AppConfig.Load().SaveDir == typed; }, "saved on leave");
+                // Read once the posted Leave has run: a read while the form writes the file makes that write fail.
+                Window.Do(delegate { return 0; });
+                Assert.Equal(typed, AppConfig.Load().SaveDir);
                 w.Click("openDirBtn");
                 Stand.WaitFor(delegate { return Directory.Exists(typed); }, "folder made for explorer");
                 Assert.DoesNotContain("打开目录失败", Window.Do(delegate { return Application.OpenForms[Application.OpenForms.Count - 1].Text; }));
